@@ -107,8 +107,8 @@ namespace CursedCargo.Core
             // everything.
             if (_profile.containmentXp == 0 && _profile.equippedPerks.Count == 0)
             {
-                _profile.equippedPerks.Add((int)ContainmentPerkType.ContrabandSniffer);
-                _profile.equippedPerks.Add((int)ContainmentPerkType.PocketSeals);
+                _profile.equippedPerks.Add((int)ContainmentPerkType.BlackMarketAppraiser);
+                _profile.equippedPerks.Add((int)ContainmentPerkType.HazardSense);
                 _dirty = true;
                 Save();
             }

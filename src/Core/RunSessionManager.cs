@@ -683,7 +683,7 @@ namespace CursedCargo.Core
                     ActiveContract.CurrentProgress = _levelExtractedAll.Count(r => r.WasPristine);
                     break;
                 case ContractObjectiveType.ExtractHighTierAnomalies:
-                    ActiveContract.CurrentProgress = _levelExtractedAll.Count(r => r.Tier >= AnomalyTier.Overloaded);
+                    ActiveContract.CurrentProgress = _levelExtractedAll.Count(r => r.Tier >= AnomalyTier.Rare);
                     break;
                 case ContractObjectiveType.ExtractAnomalyValue:
                     ActiveContract.CurrentProgress = _levelExtractedAll.Sum(r => r.FinalValue);
