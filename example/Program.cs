@@ -292,13 +292,13 @@ internal static class Program
                 ? $" energy {PlayerController.instance.EnergyCurrent:0.#}/{PlayerController.instance.EnergyStart:0} {PlayerController.instance.overrides}"
                 : string.Empty;
             Console.WriteLine($"status> player {(p.isLocal ? "local" : p.name)} at {p.transform.position} health {p.playerHealth.health}/{p.playerHealth.maxHealth}{(p.deadSet ? " dead" : string.Empty)}"
-                + $" flickers {p.flashlightFlickers} glitches {p.glitches}{(p.tumble.isTumbling ? $" tumbling, thrown {p.lastImpulse}" : string.Empty)}{controller}");
+                + $" flickers {p.flashlightFlickers} glitches {p.glitches}{(p.tumble.isTumbling ? $" tumbling, thrown {p.lastImpulse}" : string.Empty)}{controller}".TrimEnd());
         }
 
         foreach (EnemyParent e in EnemyDirector.instance.enemiesSpawned)
         {
             Console.WriteLine($"status> enemy at {e.transform.position}{(e.Enemy.freezeTimer > 0f ? $" frozen {e.Enemy.freezeTimer:0.0}s" : string.Empty)}"
-                + $" {e.Enemy.NavMeshAgent.overrides}{(e.Enemy.investigatePoint is Vector3 at ? $" investigating {at}" : string.Empty)}");
+                + $" {e.Enemy.NavMeshAgent.overrides}{(e.Enemy.investigatePoint is Vector3 at ? $" investigating {at}" : string.Empty)}".TrimEnd());
         }
 
         foreach (var pair in Valuables.Where(v => v.Value != null))

@@ -121,21 +121,23 @@ namespace UnityEngine
         {
         }
 
-        public static bool Button(Rect position, string text, GUIStyle style) => Record("button", text, position) && TakeClick(position);
+        public static bool Button(Rect position, string text, GUIStyle style) => Record("button", text, position) && TakeClick(position, out _);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content.text, style);
 
         public static bool Toggle(Rect position, bool value, string text)
         {
-            return Record("toggle", (value ? "[x]" : "[ ]") + text, position) && TakeClick(position) ? !value : value;
+            return Record("toggle", (value ? "[x]" : "[ ]") + text, position) && TakeClick(position, out _) ? !value : value;
         }
 
+        /// <summary>
+        /// A click on the slider sets the value at the clicked point.
+        /// </summary>
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
+            if (!Record("slider", value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), position) || !TakeClick(position, out Vector2 click)) return value;
             Rect screen = ToScreen(position);
-            if (!Record("slider", value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), position) || !TakeClick(position)) return value;
-            // The click itself is consumed by TakeClick, so its x was kept for the value.
-            return Mathf.Lerp(leftValue, rightValue, (_lastTakenX - screen.x) / Mathf.Max(1f, screen.width));
+            return Mathf.Lerp(leftValue, rightValue, (click.x - screen.x) / Mathf.Max(1f, screen.width));
         }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
@@ -150,8 +152,6 @@ namespace UnityEngine
         {
             if (Scrolls.Count > 0) Scrolls.Pop();
         }
-
-        private static float _lastTakenX;
 
         private static Rect ToScreen(Rect r)
         {
@@ -173,19 +173,22 @@ namespace UnityEngine
         private static bool Record(string kind, string text, Rect position)
         {
             Rect screen = ToScreen(position);
-            if (Scrolls.Count > 0 && Intersect(Scrolls.Peek().clip, screen).width * Intersect(Scrolls.Peek().clip, screen).height <= 0f) return false;
+            if (Scrolls.Count > 0)
+            {
+                Rect visible = Intersect(Scrolls.Peek().clip, screen);
+                if (visible.width <= 0f || visible.height <= 0f) return false;
+            }
+
             Current.Add(new Drawn(kind, text, screen));
             return true;
         }
 
-        private static bool TakeClick(Rect position)
+        private static bool TakeClick(Rect position, out Vector2 click)
         {
-            if (_pendingClick == null) return false;
-            Vector2 click = _pendingClick.Value;
-            if (!ToScreen(position).Contains(click)) return false;
+            click = _pendingClick ?? default;
+            if (_pendingClick == null || !ToScreen(position).Contains(click)) return false;
             if (Scrolls.Count > 0 && !Scrolls.Peek().clip.Contains(click)) return false;
             _pendingClick = null;
-            _lastTakenX = click.x;
             return true;
         }
     }
