@@ -442,9 +442,9 @@ namespace CursedCargo.Data
                 case ContrabandIncidentType.GildedRush:
                     return (anomaly == AnomalyType.MidasSovereign || anomaly == AnomalyType.PristineCrystal || anomaly == AnomalyType.SolarBeacon || anomaly == AnomalyType.KineticDynamo) ? 3.2f : 0.7f;
                 case ContrabandIncidentType.CleanSweep:
-                    // A weight factor of 0 removes every Standard-tier anomaly from the pool, and
-                    // all higher tiers get 1.5x. Example: a Rare with base weight 4 becomes 6.
-                    return tier == AnomalyTier.Standard ? 0f : 1.5f;
+                    // A weight factor of 0 removes every tier below Rare from the pool, and Rare
+                    // and higher tiers get 1.5x. Example: a Rare with base weight 4 becomes 6.
+                    return tier < AnomalyTier.Rare ? 0f : 1.5f;
                 // None, BlackMarketSurge, ContainmentBreach and any other incident without a case
                 // leave per-type weights unchanged.
                 default:

@@ -41,8 +41,13 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
+        /// <summary>
+        /// Binding a key a second time hands back the entry already bound.
+        /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            if (_entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> bound) return bound;
+
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (_saved.TryGetValue((section, key), out string text))
             {
@@ -113,7 +118,7 @@ namespace BepInEx.Configuration
         internal abstract void SetSerialized(string text);
 
         internal static string Serialize(object value) =>
-            value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? string.Empty;
+            value is bool b ? (b ? "true" : "false") : value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? string.Empty;
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
