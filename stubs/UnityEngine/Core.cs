@@ -71,10 +71,6 @@ namespace UnityEngine
             Live.Add(this);
         }
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public Transform transform { get; }
         public GameObject gameObject => this;
 

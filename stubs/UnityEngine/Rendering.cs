@@ -56,10 +56,8 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
+            name = shader.name;
         }
-
-        public Shader shader { get; }
 
         public Texture mainTexture
         {
