@@ -261,10 +261,9 @@ internal static class Program
     {
         if (!eventName.StartsWith("CursedCargo.")) eventName = "CursedCargo." + eventName;
         NetworkedEvent evt = NetworkedEvent.Registered[eventName];
-        string rest = line.Substring(line.IndexOf(eventName.Split('.').Last(), StringComparison.Ordinal) + eventName.Split('.').Last().Length);
 
         var payload = new List<object>();
-        foreach (string word in System.Text.RegularExpressions.Regex.Matches(rest, "\"[^\"]*\"|\\S+").Select(m => m.Value))
+        foreach (string word in System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|\\S+").Skip(2).Select(m => m.Value))
         {
             if (word.StartsWith("\"")) payload.Add(word.Trim('"'));
             else if (bool.TryParse(word, out bool flag)) payload.Add(flag);
