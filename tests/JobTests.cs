@@ -249,7 +249,8 @@ namespace CursedCargo.Tests
         [Fact]
         public void Job09_Progression_RankUpToast_AndTerminalEquipsOnlyUnlockedPerks()
         {
-            W.Profile(0);
+            // Relay Sprinter is equipped as the level starts, so the unequip below happens mid-level.
+            W.Profile(0, ContainmentPerkType.RelaySprinter);
             W.EnterLevel(0);
             W.Pin(ContrabandIncidentType.None);
             W.Profile(290);
@@ -445,6 +446,8 @@ namespace CursedCargo.Tests
                 Receive("LevelState", (int)ContrabandIncidentType.GildedRush, "curio_collector", 3, 3650, 1, false, false, 0);
                 Assert.Equal(ContrabandIncidentType.GildedRush, Incident);
                 Assert.Equal(1, Contract.CurrentProgress);
+                Receive("EffectPulse", id, (int)PulseEffectKind.VolatileExplosion, Vector3.zero, 0);
+                Assert.Equal(1, RunSessionManager.VolatileDetonationsThisLevel);
                 Receive("ToastBonus", "SYNERGY COMBO: SYNCED!", "sub", 1f, 0.5f, 0.2f, 0);
                 Assert.True(HasToast("SYNERGY COMBO: SYNCED!"));
             }

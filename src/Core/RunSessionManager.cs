@@ -569,8 +569,8 @@ namespace CursedCargo.Core
         }
 
         /// <summary>
-        /// True if the perk is equipped locally or set in the host mask; the config switch
-        /// overrides both. The bit index is the enum value, so perk 3 maps to mask 8.
+        /// True if the perk is equipped locally or, on a client, set in the host mask; the config
+        /// switch overrides both. The bit index is the enum value, so perk 3 maps to mask 8.
         /// </summary>
         public static bool HasPerk(ContainmentPerkType perk)
         {
@@ -578,7 +578,7 @@ namespace CursedCargo.Core
             if (CodexSaveStore.IsPerkEquipped(perk)) return true;
 
             int mask = 1 << (int)perk;
-            return _syncedHostPerkMaskLoaded && ((_syncedHostPerkMask & mask) != 0);
+            return !SemiFunc.IsMasterClientOrSingleplayer() && _syncedHostPerkMaskLoaded && ((_syncedHostPerkMask & mask) != 0);
         }
 
         /// <summary>

@@ -227,6 +227,7 @@ namespace CursedCargo.Network
                         live?.Visuals?.BurstParticles(extra > 0 ? extra : 16);
                         break;
                     case PulseEffectKind.VolatileExplosion:
+                        RunSessionManager.RecordVolatileDetonation();
                         ProceduralSfx.PlayExplosion(pos);
                         SemiFunc.CameraShakeDistance(pos, 5.5f, 0.85f, 4f, 22f);
                         live?.Visuals?.BurstParticles(32);
