@@ -155,6 +155,16 @@ internal static class Program
                 GUI.Click(Float(a[0]), Float(a[1]));
                 FrameDriver.Step();
                 break;
+            case "scroll":
+                GUI.Scroll(Float(a[0]), Float(a[1]), Float(a[2]));
+                FrameDriver.Step();
+                break;
+            case "crouch":
+                PlayerController.instance.Crouching = _localPlayer.GetComponent<PlayerAvatar>().isCrouching = a[0] == "on";
+                break;
+            case "value":
+                Find(a[0]).DollarValueSetRPC(Float(a[1]));
+                break;
             case "chat":
                 Chat(a);
                 break;
@@ -237,7 +247,7 @@ internal static class Program
     {
         string name = a[0].TrimStart('/');
         string[] args = a.Skip(1).ToArray();
-        DebugCommandHandler.ChatCommand command = REPOLib.Modules.Commands.All.First(c => c.Name == name);
+        DebugCommandHandler.ChatCommand command = REPOLib.Modules.Commands.All.FirstOrDefault(c => c.Name == name) ?? throw new ArgumentException("unknown chat command");
         if (command.Suggest != null)
         {
             List<string> suggestions = command.Suggest(false, args.LastOrDefault() ?? string.Empty, args);

@@ -1,5 +1,7 @@
 // Stand-in for the host game's players (global namespace): avatars, health, tumbling, the local
-// controller and the grabber. They keep what the plug-in does to them so a run can show it.
+// controller and the grabber. They keep what the plug-in does to them so a run can show it. The main
+// camera follows the local avatar, and the controller takes the cursor back once its unlock window
+// has passed.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -25,6 +27,11 @@ public class PlayerAvatar : MonoBehaviour
     {
         playerHealth = GetComponent<PlayerHealth>();
         tumble = GetComponent<PlayerTumble>();
+    }
+
+    private void Update()
+    {
+        if (isLocal && Camera.main != null) Camera.main.transform.position = transform.position;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -74,7 +81,11 @@ public class PlayerController : MonoBehaviour
     public readonly TimedOverrides overrides = new TimedOverrides();
 
     private void Awake() => instance = this;
-    private void Update() => overrides.Tick(Time.deltaTime);
+    private void Update()
+    {
+        overrides.Tick(Time.deltaTime);
+        if (Time.time > SemiFunc.CursorUnlockedUntil) (Cursor.visible, Cursor.lockState) = (false, CursorLockMode.Locked);
+    }
 
     public void OverrideSpeed(float speedMulti, float time) => overrides.Set("speed", speedMulti, time);
 

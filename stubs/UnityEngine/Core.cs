@@ -323,7 +323,7 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             Pressed.Clear();
-            GUI.ClearClick();
+            GUI.ClearPending();
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (UnityEngine): each frame records the labels, buttons,
 // toggles and sliders drawn with their screen rects, and a pending click goes to the first control
-// drawn under it. Scroll views offset and clip what is drawn inside them.
+// drawn under it. Scroll views offset and clip what is drawn inside them, and a pending mouse wheel
+// turn scrolls the first view drawn under it.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -90,6 +91,7 @@ namespace UnityEngine
         private static readonly List<Drawn> Current = new List<Drawn>();
         private static readonly Stack<(Vector2 offset, Rect clip)> Scrolls = new Stack<(Vector2, Rect)>();
         private static Vector2? _pendingClick;
+        private static (Vector2 at, float delta)? _pendingScroll;
 
         public static GUISkin skin { get; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
@@ -105,7 +107,13 @@ namespace UnityEngine
         /// </summary>
         public static void Click(float x, float y) => _pendingClick = new Vector2(x, y);
 
-        internal static void ClearClick() => _pendingClick = null;
+        /// <summary>
+        /// The mouse wheel turns by delta pixels (down is positive) over screen pixel (x, y), in the
+        /// next frame.
+        /// </summary>
+        public static void Scroll(float x, float y, float delta) => _pendingScroll = (new Vector2(x, y), delta);
+
+        internal static void ClearPending() => (_pendingClick, _pendingScroll) = (null, null);
 
         internal static void BeginFrame()
         {
@@ -144,6 +152,13 @@ namespace UnityEngine
         {
             Rect screen = ToScreen(position);
             Rect clip = Scrolls.Count > 0 ? Intersect(Scrolls.Peek().clip, screen) : screen;
+            if (_pendingScroll is var (at, delta) && clip.Contains(at))
+            {
+                // The view scrolls between 0 and the content height less its own height.
+                scrollPosition.y = Mathf.Clamp(scrollPosition.y + delta, 0f, Mathf.Max(0f, viewRect.height - position.height));
+                _pendingScroll = null;
+            }
+
             Scrolls.Push((new Vector2(screen.x - scrollPosition.x, screen.y - scrollPosition.y), clip));
             return scrollPosition;
         }
