@@ -249,7 +249,8 @@ namespace CursedCargo.Tests
         [Fact]
         public void Job09_Progression_RankUpToast_AndTerminalEquipsOnlyUnlockedPerks()
         {
-            // Relay Sprinter is equipped as the level starts, so the unequip below happens mid-level.
+            // Relay Sprinter is in the perk copy taken as the level starts, so the terminal unequip
+            // below must end it within this level.
             W.Profile(0, ContainmentPerkType.RelaySprinter);
             W.EnterLevel(0);
             W.Pin(ContrabandIncidentType.None);
