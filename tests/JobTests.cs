@@ -422,10 +422,12 @@ namespace CursedCargo.Tests
                 Assert.Contains("net> CursedCargo.LevelState to Others: [", Capture(() => W.EnterLevel(0)));
                 W.Pin(ContrabandIncidentType.None);
                 AnomalousCargo cargo = null;
-                Assert.Contains("net> CursedCargo.AnomalySpawn to Others: [" + W.NextViewId + ", 0, ", Capture(() => cargo = W.Cursed(Magnetic)));
+                string spawn = Regex.Match(Capture(() => cargo = W.Cursed(Magnetic)), @"net> CursedCargo\.AnomalySpawn to Others: \[.*\]").Value;
+                Assert.StartsWith("net> CursedCargo.AnomalySpawn to Others: [" + cargo.ViewId + ", 0, ", spawn);
                 string answer = Capture(() => Receive("RequestFullState", 1));
                 Assert.Contains("net> CursedCargo.LevelState to Others: [0, ", answer);
-                Assert.Contains($"net> CursedCargo.AnomalySpawn to Others: [{cargo.ViewId}, 0, ", answer);
+                // The answer resends the spawn as it was, rolled seed included.
+                Assert.Contains(spawn, answer);
 
                 SemiFunc.Peer = PeerRole.Client;
                 string joined = Capture(() => W.EnterLevel(0));

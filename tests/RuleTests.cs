@@ -234,6 +234,7 @@ namespace CursedCargo.Tests
             Assert.Equal(new[] { 1, 2 }, profile.equippedPerks);
             Assert.Equal(AnomalyCatalog.All.Count, profile.entries.Count);
             using JsonDocument rewritten = JsonDocument.Parse(File.ReadAllText(W.CodexPath));
+            Assert.Equal("{ this is not json", File.ReadAllText(W.CodexPath + ".bak"));
         }
 
         [Fact]

@@ -48,6 +48,8 @@ namespace CursedCargo.Core
 
         public bool IsOvercharged { get; private set; }
 
+        public int Seed { get; private set; }
+
         /// <summary>
         /// Once set, Update, FixedUpdate and OnImpactBreak stop acting on this cargo.
         /// </summary>
@@ -110,6 +112,7 @@ namespace CursedCargo.Core
 
             // A seeded generator makes the gambler, quantum, blink and grease rolls repeat for a
             // given seed. Timers and force directions use UnityEngine.Random and do not repeat.
+            Seed = seed;
             _rng = new System.Random(seed);
             // Values are floored at 100, matching the minimum RoundToHundred returns.
             AuthoritativeBaseValue = Mathf.Max(100f, baseOriginalValue);

@@ -34,8 +34,9 @@ namespace CursedCargo.Core
         }
 
         /// <summary>
-        /// If there is no file, the current profile is kept. A read or parse failure resets it to a
-        /// fresh one. EnsureDefaults runs in every case.
+        /// If there is no file, the current profile is kept. A read or parse failure copies the file
+        /// to CursedCargo_Codex.json.bak, so the fresh profile's saves do not destroy it, and
+        /// resets the profile to a fresh one. EnsureDefaults runs in every case.
         /// </summary>
         public static void Load()
         {
@@ -51,6 +52,14 @@ namespace CursedCargo.Core
             catch (System.Exception ex)
             {
                 Plugin.Log.LogWarning("Could not load Codex profile, starting fresh: " + ex.Message);
+                try
+                {
+                    System.IO.File.Copy(SavePath, SavePath + ".bak", true);
+                }
+                catch (System.Exception copyEx)
+                {
+                    Plugin.Log.LogWarning("Could not keep a copy of the unreadable Codex profile: " + copyEx.Message);
+                }
                 _profile = new CodexProfileData();
             }
             EnsureDefaults();

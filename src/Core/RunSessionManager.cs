@@ -108,6 +108,7 @@ namespace CursedCargo.Core
             {
                 // Clients never roll. _levelInitialized stays false until ApplySyncedLevelState
                 // arrives, so each EnsureLevelInitialized call before then sends another request.
+                ActiveIncident = ContrabandIncidentType.None;
                 NetworkSync.RequestFullStateFromHost();
             }
         }
@@ -397,10 +398,10 @@ namespace CursedCargo.Core
                 var a = _activeAnomalies[i];
                 if (a == null || a.Valuable == null || a.IsExtracted || a.ViewId <= 0) continue;
 
-                // The seed resent here is ViewId * 31, not the rolled one. A client that already
-                // holds the component keeps its own, because AttachComponent returns an existing
-                // component untouched.
-                NetworkSync.BroadcastAnomalySpawn(a.ViewId, a.AnomalyType, a.AuthoritativeBaseValue, a.Valuable.dollarValueCurrent, a.ViewId * 31, a.IsOvercharged);
+                // The rolled seed is resent, so a client that missed the spawn sets the cargo up as
+                // the host did. A client that already holds the component keeps its own, because
+                // AttachComponent returns an existing component untouched.
+                NetworkSync.BroadcastAnomalySpawn(a.ViewId, a.AnomalyType, a.AuthoritativeBaseValue, a.Valuable.dollarValueCurrent, a.Seed, a.IsOvercharged);
             }
         }
 
@@ -548,9 +549,9 @@ namespace CursedCargo.Core
         public static void RecordVolatileDetonation()
         {
             _volatileDetonationsThisLevel++;
-            // Counts on every peer. Only the host fails the contract, and an already completed
-            // contract stays completed.
-            if (SemiFunc.IsMasterClientOrSingleplayer() && ActiveContract != null && !ActiveContract.Completed && ActiveContract.ObjectiveType == ContractObjectiveType.ZeroVolatileDetonations)
+            // Counts on every peer. Only the host fails the contract, once, and an already
+            // completed contract stays completed.
+            if (SemiFunc.IsMasterClientOrSingleplayer() && ActiveContract != null && !ActiveContract.Completed && !ActiveContract.Failed && ActiveContract.ObjectiveType == ContractObjectiveType.ZeroVolatileDetonations)
             {
                 ActiveContract.Failed = true;
                 BroadcastNotification("SYNDICATE CONTRACT FAILED", "Volatile detonation voided Zero-Incident Haul.", new Color(1f, 0.25f, 0.25f), 0);
