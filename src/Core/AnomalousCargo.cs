@@ -387,7 +387,7 @@ namespace CursedCargo.Core
 
             bool grabbedAny = GrabObject.grabbed || (GrabObject.playerGrabbing != null && GrabObject.playerGrabbing.Count > 0);
             bool inCart = ImpactDetector != null && ImpactDetector.inCart;
-            bool dampAuthorized = RunSessionManager.HasPerk(ContainmentPerkType.GravityHarness);
+            bool hasGravityHarness = RunSessionManager.HasPerk(ContainmentPerkType.GravityHarness);
 
             switch (AnomalyType)
             {
@@ -395,7 +395,7 @@ namespace CursedCargo.Core
                     if (!grabbedAny && !inCart)
                     {
                         GrabObject.OverrideZeroGravity(0.25f);
-                        float liftPower = dampAuthorized ? 1.8f : 4.2f;
+                        float liftPower = hasGravityHarness ? 1.8f : 4.2f;
                         // Lift is applied only while rising slower than 1.6 m/s, which caps how
                         // fast the cargo floats up.
                         if (Valuable.rb.velocity.y < 1.6f)
@@ -413,7 +413,7 @@ namespace CursedCargo.Core
                     break;
 
                 case AnomalyType.SingularityLead:
-                    float massScale = dampAuthorized ? 1.75f : 2.4f;
+                    float massScale = hasGravityHarness ? 1.75f : 2.4f;
                     // Scaled mass is floored at 0.5 in case massOriginal is small or zero.
                     float dynamicMass = Mathf.Max(0.5f, GrabObject.massOriginal * massScale);
                     GrabObject.OverrideMass(dynamicMass, 0.25f);
@@ -431,7 +431,7 @@ namespace CursedCargo.Core
                     break;
 
                 case AnomalyType.MidasSovereign:
-                    float growthRate = dampAuthorized ? 1.15f : 1.8f;
+                    float growthRate = hasGravityHarness ? 1.15f : 1.8f;
                     // Example without the perk: after 16 s held, 1 + 0.5 x 1.8 gives 1.9x mass,
                     // and the cap at 32 s gives 2.8x. The 1.05 threshold skips overriding for tiny
                     // growth.
@@ -453,8 +453,8 @@ namespace CursedCargo.Core
                 return;
             }
 
-            bool speedDampened = RunSessionManager.HasPerk(ContainmentPerkType.RelaySprinter);
-            if (speedDampened)
+            bool hasRelaySprinter = RunSessionManager.HasPerk(ContainmentPerkType.RelaySprinter);
+            if (hasRelaySprinter)
             {
                 playerController.OverrideSpeed(1.16f, 0.2f);
                 // With this perk, carrying any cargo adds 6 stamina per second, capped at
@@ -474,12 +474,12 @@ namespace CursedCargo.Core
                     break;
 
                 case AnomalyType.CryoFrost:
-                    playerController.OverrideSpeed(speedDampened ? 0.94f : 0.84f, 0.22f);
+                    playerController.OverrideSpeed(hasRelaySprinter ? 0.94f : 0.84f, 0.22f);
                     LiveStatusNote = "FROST AURA SLOWING ENEMIES";
                     break;
 
                 case AnomalyType.AdrenalineOverclock:
-                    playerController.OverrideSpeed(speedDampened ? 1.32f : 1.24f, 0.22f);
+                    playerController.OverrideSpeed(hasRelaySprinter ? 1.32f : 1.24f, 0.22f);
                     playerController.EnergyCurrent = Mathf.Min(playerController.EnergyStart, playerController.EnergyCurrent + 14f * dt);
                     LiveStatusNote = "SURGE +24% SPEED (UNSTABLE GRIP)";
                     break;
@@ -491,8 +491,8 @@ namespace CursedCargo.Core
                 case AnomalyType.ChronoWarped:
                     // Carrying drains 11 stamina per second, or 5.5 with the perk, never below
                     // zero.
-                    float stepdrain = speedDampened ? 5.5f : 11f;
-                    playerController.EnergyCurrent = Mathf.Max(0f, playerController.EnergyCurrent - stepdrain * dt);
+                    float staminaDrain = hasRelaySprinter ? 5.5f : 11f;
+                    playerController.EnergyCurrent = Mathf.Max(0f, playerController.EnergyCurrent - staminaDrain * dt);
                     LiveStatusNote = "TEMPORAL FIELD CHARGING";
                     break;
 
@@ -1189,11 +1189,11 @@ namespace CursedCargo.Core
             float maxScale = luckyCharm ? 2.45f : 2.20f;
 
             _gamblerMultiplier = Mathf.Lerp(minScale, maxScale, (float)_rng.NextDouble());
-            float rawR = RoundToHundred(AuthoritativeBaseValue * _gamblerMultiplier);
+            float rawValue = RoundToHundred(AuthoritativeBaseValue * _gamblerMultiplier);
             // The original never drops below base, but the current value can. A roll of 0.8 on
             // base 1000 leaves 800 of 1000, so the item reads as partly lost value rather than as
             // cheaper.
-            ApplyDollarValues(Mathf.Max(AuthoritativeBaseValue, rawR), rawR);
+            ApplyDollarValues(Mathf.Max(AuthoritativeBaseValue, rawValue), rawValue);
 
             MeterLabel = "LUCK ROLL";
             MeterPrimary = Mathf.InverseLerp(minScale, maxScale, _gamblerMultiplier);
@@ -1208,14 +1208,14 @@ namespace CursedCargo.Core
         {
             float resonanceRatio = RunSessionManager.HasPerk(ContainmentPerkType.ResonanceAmplifier) ? 0.95f : 0.65f;
             float multiplier = 1f + (_kineticCharge01 * resonanceRatio);
-            float rawR = RoundToHundred(AuthoritativeBaseValue * multiplier);
+            float rawValue = RoundToHundred(AuthoritativeBaseValue * multiplier);
 
             // Kinetic value only ever rises. Example: base 1000, charge 0.5, no perk gives 1 + 0.5
             // x 0.65 = 1.325, so 1325 rounds to 1300. That applies only if 1300 is above the
             // current value.
-            if (rawR > Valuable.dollarValueCurrent)
+            if (rawValue > Valuable.dollarValueCurrent)
             {
-                ApplyDollarValues(Mathf.Max(Valuable.dollarValueOriginal, rawR), rawR);
+                ApplyDollarValues(Mathf.Max(Valuable.dollarValueOriginal, rawValue), rawValue);
                 LiveStatusNote = $"KINETIC +{Mathf.RoundToInt(_kineticCharge01 * resonanceRatio * 100f)}%";
             }
         }
@@ -1310,7 +1310,7 @@ namespace CursedCargo.Core
                 return;
             }
 
-            int burnScale = RunSessionManager.HasPerk(ContainmentPerkType.LeadGloves) ? 2 : 4;
+            int burnDamage = RunSessionManager.HasPerk(ContainmentPerkType.LeadGloves) ? 2 : 4;
             for (int i = 0; i < allPlayers.Count; i++)
             {
                 var player = allPlayers[i];
@@ -1326,9 +1326,9 @@ namespace CursedCargo.Core
 
                 // The same floor rule as the vampiric drain applies: players at or below 12 plus
                 // the burn are not hurt, so pulses never take health below 13.
-                if (player.playerHealth.health > (12 + burnScale))
+                if (player.playerHealth.health > (12 + burnDamage))
                 {
-                    player.playerHealth.HurtOther(burnScale, transform.position, true, -1);
+                    player.playerHealth.HurtOther(burnDamage, transform.position, true, -1);
                 }
             }
 
