@@ -112,10 +112,10 @@ namespace CursedCargo.Commands
                 return false;
             }
 
-            var randomSeed = new System.Random();
+            var rng = new System.Random();
             // An explicit type is applied as given. Only a missing type is rolled, using 0
             // completed levels when no RunManager exists.
-            var typeToApply = requested ?? AnomalyCatalog.RollRandom(randomSeed, RunManager.instance != null ? RunManager.instance.levelsCompleted : 0, RunSessionManager.ActiveIncident);
+            var typeToApply = requested ?? AnomalyCatalog.RollRandom(rng, RunManager.instance != null ? RunManager.instance.levelsCompleted : 0, RunSessionManager.ActiveIncident);
             // A null result means nothing was applied, and the method then returns false with no
             // toast.
             var cargo = RunSessionManager.ForceMutateValuable(valuable, typeToApply);

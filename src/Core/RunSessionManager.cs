@@ -306,10 +306,10 @@ namespace CursedCargo.Core
             float vanillaValue = Mathf.Max(100f, valuable.dollarValueOriginal > 0 ? valuable.dollarValueOriginal : valuable.dollarValueCurrent);
 
             float bonus = (def.ValueMultiplier - 1.0f) * ModConfig.GlobalValueMultiplier.Value;
-            float classPerkMult = (HasPerk(ContainmentPerkType.BlackMarketAppraiser)) ? 1.15f : 1.0f;
+            float appraiserMult = (HasPerk(ContainmentPerkType.BlackMarketAppraiser)) ? 1.15f : 1.0f;
             float jackpotMult = isJackpot ? 1.45f : 1.0f;
 
-            float totalPayoutMult = (1.0f + bonus) * incident.PayoutMultiplier * classPerkMult * jackpotMult;
+            float totalPayoutMult = (1.0f + bonus) * incident.PayoutMultiplier * appraiserMult * jackpotMult;
             // Worked example: vanilla 1000, ValueMultiplier 2.0 and global 1.0 give a bonus of
             // 1.0. With an incident payout of 1.2 and no perk or jackpot, that is 1000 * 2.4 =
             // 2400. A multiplier of 1.0 would round to 1000, and the floor of vanilla + 100 then

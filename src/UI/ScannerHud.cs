@@ -86,10 +86,10 @@ namespace CursedCargo.UI
             float panelH = 128f + extra;
             // The panel is centered horizontally, with its bottom edge 98 px above the bottom of
             // the screen.
-            float centerX = (Screen.width - panelW) * 0.5f;
+            float posX = (Screen.width - panelW) * 0.5f;
             float posY = Screen.height - panelH - 98f;
 
-            Rect hudRect = new Rect(centerX, posY, panelW, panelH);
+            Rect hudRect = new Rect(posX, posY, panelW, panelH);
             UiTheme.DrawBorderedBox(hudRect, UiTheme.BgDark, def.PrimaryColor * 0.85f, 1.5f);
             UiTheme.DrawRect(new Rect(hudRect.x, hudRect.y, 5f, hudRect.height), def.PrimaryColor);
 
@@ -289,13 +289,13 @@ namespace CursedCargo.UI
             var anomalies = RunSessionManager.ActiveAnomalies;
             for (int i = 0; i < anomalies.Count; i++)
             {
-                AnomalousCargo container = anomalies[i];
-                if (container == null || container.IsExtracted || container.Valuable == null)
+                AnomalousCargo cargo = anomalies[i];
+                if (cargo == null || cargo.IsExtracted || cargo.Valuable == null)
                 {
                     continue;
                 }
 
-                float dist = Vector3.Distance(avatar.transform.position, container.transform.position);
+                float dist = Vector3.Distance(avatar.transform.position, cargo.transform.position);
                 // Beacons show only for cargo between 2.2 m and 18 m from the local player.
                 if (dist < 2.2f || dist > 18f)
                 {
@@ -304,7 +304,7 @@ namespace CursedCargo.UI
 
                 // The marker is placed 0.35 m above the cargo's origin. A z of zero or less means
                 // the point is behind the camera, where the x/y projection would be mirrored.
-                Vector3 screenPos = cam.WorldToScreenPoint(container.transform.position + Vector3.up * 0.35f);
+                Vector3 screenPos = cam.WorldToScreenPoint(cargo.transform.position + Vector3.up * 0.35f);
                 if (screenPos.z <= 0f)
                 {
                     continue;
@@ -321,12 +321,12 @@ namespace CursedCargo.UI
                     continue;
                 }
 
-                Color markerColor = container.Definition.PrimaryColor;
+                Color markerColor = cargo.Definition.PrimaryColor;
                 Rect beaconRect = new Rect(screenX - 5f, screenY - 5f, 10f, 10f);
                 UiTheme.DrawBorderedBox(beaconRect, markerColor * 0.45f, markerColor, 1.5f);
 
                 _centerSmallStyle.normal.textColor = markerColor;
-                GUI.Label(new Rect(screenX - 55f, screenY + 7f, 110f, 16f), $"{container.Definition.DisplayName} ({Mathf.RoundToInt(dist)}m)", _centerSmallStyle);
+                GUI.Label(new Rect(screenX - 55f, screenY + 7f, 110f, 16f), $"{cargo.Definition.DisplayName} ({Mathf.RoundToInt(dist)}m)", _centerSmallStyle);
             }
         }
 
