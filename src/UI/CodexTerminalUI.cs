@@ -143,7 +143,7 @@ namespace CursedCargo.UI
             // Rank 10 is treated as the cap and shows a full bar. Max(1, …) keeps the division
             // finite when both thresholds are equal. Example: current 300, next 500, xp 400 gives
             // 0.5.
-            float prog = rank >= 10 ? 1.0f : Mathf.Clamp01((float)(xp - currentRankXp) / (float)Mathf.Max(1, nextRankXp - currentRankXp));
+            float prog = rank >= 10 ? 1.0f : Mathf.Clamp01((float)(xp - currentRankXp) / Mathf.Max(1, nextRankXp - currentRankXp));
 
             _mutedStyle.normal.textColor = UiTheme.TextMuted;
             GUI.Label(new Rect(x, y + 26f, 280f, 18f), $"Clearance Rank {rank}/10   |   Codex: {CodexSaveStore.DiscoveredCount}/{AnomalyCatalog.All.Count}   |   Perks: {CodexSaveStore.Profile.equippedPerks.Count}/{PerkCatalog.GetMaxEquipSlots(rank)}", _mutedStyle);
@@ -401,11 +401,10 @@ namespace CursedCargo.UI
         // ==========================================
         private static void DrawBriefingTab(Rect area)
         {
-            Rect scrollArea = area;
             // The view height is fixed here instead of being computed from the combo count.
             Rect viewRect = new Rect(0, 0, area.width - 18f, 760f);
 
-            _briefingScroll = GUI.BeginScrollView(scrollArea, _briefingScroll, viewRect);
+            _briefingScroll = GUI.BeginScrollView(area, _briefingScroll, viewRect);
 
             float y = 4f;
             float w = viewRect.width - 8f;
